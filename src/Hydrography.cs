@@ -66,7 +66,7 @@ namespace HydrographicFeaturesExtract
             LAS2SHP.Click += new EventHandler(this.menuItem5_Click);
 
          // Build Watershed Hydrography Lists
-            ToolStripMenuItem WatershedHydrography = new ToolStripMenuItem("WaterShedHydrography");
+            ToolStripMenuItem WatershedHydrography = menuItem2 = new ToolStripMenuItem("WaterShedHydrography");
             ToolStripMenuItem LoadDEM = new ToolStripMenuItem("Load DEM");
             ToolStripMenuItem LoadOutlet = new ToolStripMenuItem("Load Outlet");
             ToolStripMenuItem LoadLiDAR = new ToolStripMenuItem("Load LiDAR Points");
@@ -83,25 +83,29 @@ namespace HydrographicFeaturesExtract
             LoadLiDAR.Click += new EventHandler(this.menuItem8_Click);
             GetHigherPoints.Click += new EventHandler(this.menuItem9_Click);
             GetstreamFlow.Click += new EventHandler(this.menuItem10_Click);
+            _mapWin.Map.Paint += new PaintEventHandler(this.ToDrawGraph);
         }
        
         // drop down lists for different functions
         private void menuItem2_Click(object sender, EventArgs e)
         {
-              ReadLasFile();
-              // ReadLasFile returns early when the dialog is cancelled, but the layer is still
-              // added.
-              _mapWin.Map.Layers.Add(LidarFeatureSet);         
+              // ReadLasFile returns false when the dialog is cancelled, and then no layer is added.
+              if (ReadLasFile())
+                  _mapWin.Map.Layers.Add(LidarFeatureSet);         
         }
 
         private void menuItem3_Click(object sender, EventArgs e)
         {
-            
+            ReadXYZFile();
+            _mapWin.Map.Layers.Add(CompressedLidarPoint);
         }
 
         private void menuItem4_Click(object sender, EventArgs e)
         {
-           
+            OpenFileDialog Open = new OpenFileDialog();
+            Open.Filter = "LAS|*.las";
+            if (Open.ShowDialog() != DialogResult.OK) return;
+            LAS2DEM(Open.FileName);
         }
         private void menuItem5_Click(object sender, EventArgs e)
         {
@@ -136,8 +140,7 @@ namespace HydrographicFeaturesExtract
         }
         private void menuItem9_Click(object sender, EventArgs e)
         {
-            // Nodes and the KD tree are filled from the loaded point layer. The tree is never
-            // cleared, so a second run inserts every point again beside the old entries.
+            // Nodes and a new KD tree are filled from the loaded point layer.
             BuilDKDTree(LidarFeatureSet);
             // The walk starts from Nodes[1] only, so only nodes reachable uphill from that point
             // get a DownNode. This needs at least two loaded points.
@@ -157,11 +160,9 @@ namespace HydrographicFeaturesExtract
 
                     LineString ls = new LineString(points);
                     IFeature LineNodeFeature = LineNode.AddFeature(ls);
+                    // A point is added for every node that has a DownNode.
+                    IFeature HigherFeature = HigherNode.AddFeature(CurrentPoint);
                 }
-                // A point is added for every node whether or not it has a DownNode. A node with no
-                // DownNode reuses the coordinates of the last linked node, or zeros before any
-                // link is found.
-                IFeature HigherFeature = HigherNode.AddFeature(CurrentPoint);
             }
             _mapWin.Map.Layers.Add(HigherNode);
         }
@@ -217,8 +218,6 @@ namespace HydrographicFeaturesExtract
         }
         void IExtension.Deactivate()
         {
-            // Only the first main menu is removed here. The watershed menu added in Initialize is
-            // held in no field, so it stays on the menu.
             if (_mapWin.MainMenu.Items.Contains(menuItem1))
                 _mapWin.MainMenu.Items.Remove(menuItem1);
             if (_mapWin.MainMenu.Items.Contains(menuItem2))
@@ -331,11 +330,44 @@ namespace HydrographicFeaturesExtract
            LidarFeatureSet.SaveAs(_SaveFileName, false);
         }
         
-        public void ReadLasFile()
+        public void LAS2DEM(string FileName)
+        {
+            Stream stream = new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.Read);
+            BinaryReader reader = new BinaryReader(stream);
+            LasHeader _lasHeader = new LasHeader();
+            _lasHeader.Read(reader);
+            reader.BaseStream.Seek(_lasHeader.PointDataOffset, SeekOrigin.Begin);
+            // The cell size is the mean point spacing over the header's extent. Rows run down from
+            // MaxY and columns right from MinX, so the grid covers the whole extent.
+            double CellSize = Math.Sqrt((_lasHeader.MaxX - _lasHeader.MinX) * (_lasHeader.MaxY - _lasHeader.MinY) / _lasHeader.Count);
+            int NumRows = (int)((_lasHeader.MaxY - _lasHeader.MinY) / CellSize) + 1;
+            int NumColumns = (int)((_lasHeader.MaxX - _lasHeader.MinX) / CellSize) + 1;
+            GridFile = new Raster(NumRows, NumColumns, CellSize, _lasHeader.MinX + CellSize / 2, _lasHeader.MaxY - (NumRows - 0.5) * CellSize, -9999);
+            int[,] PointCount = new int[NumRows, NumColumns];
+            for (int i = 0; i < _lasHeader.Count; i++)
+            {
+                LidarPoint _lasPoint = new LidarPoint();
+                _lasPoint.ReadPoint(reader, _lasHeader);
+                int Row = (int)((_lasHeader.MaxY - _lasPoint.Y) / CellSize);
+                int Column = (int)((_lasPoint.X - _lasHeader.MinX) / CellSize);
+                GridFile.Value[Row, Column] += _lasPoint.Z;
+                PointCount[Row, Column]++;
+            }
+            // Each cell holds the mean Z of its points, and NoData where none falls.
+            for (int Row = 0; Row < NumRows; Row++)
+                for (int Column = 0; Column < NumColumns; Column++)
+                    GridFile.Value[Row, Column] = PointCount[Row, Column] == 0 ? GridFile.NoDataValue : GridFile.Value[Row, Column] / PointCount[Row, Column];
+            SaveFileDialog Save = new SaveFileDialog();
+            Save.Filter = "BGD|*.bgd";
+            Save.Title = " Save to a grid";
+            if (Save.ShowDialog() != DialogResult.OK) return;
+            GridFile.Save(Save.FileName);
+        }
+        public bool ReadLasFile()
         {
        
            OpenFileDialog openFile = new OpenFileDialog();
-           if (openFile.ShowDialog() != DialogResult.OK) return;
+           if (openFile.ShowDialog() != DialogResult.OK) return false;
            Stream stream = new FileStream(openFile.FileName, FileMode.Open, FileAccess.Read, FileShare.Read);
            BinaryReader reader = new BinaryReader(stream);
            LasHeader _lasHeader = new LasHeader();
@@ -365,11 +397,13 @@ namespace HydrographicFeaturesExtract
                 // horizontal distance and ignores height.
                 _tree.Insert(NodePosition, Nodes[i]);
             }
+            return true;
         }
         private void BuilDKDTree(FeatureSet fs)
         {
             int NumPoints = fs.Features.Count();
             Nodes = new Node[NumPoints];
+            _tree = new KDTree(2);
             for (int i = 0; i < NumPoints; i++)
             {
                 Nodes[i] = new Node();
