@@ -127,6 +127,7 @@ namespace MapWindow.Map
         {
             Envelope e = Extents;
             double scale = Math.Min(ClientSize.Width / e.Width, ClientSize.Height / e.Height);
+            if (double.IsInfinity(scale)) scale = 1; // a lone point is shown at the centre
             return new System.Drawing.Point((int)(ClientSize.Width / 2 + (location.X - e.Centre.X) * scale),
                 (int)(ClientSize.Height / 2 - (location.Y - e.Centre.Y) * scale));
         }
