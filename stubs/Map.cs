@@ -112,13 +112,13 @@ namespace MapWindow.Map
 
         public MapLayerCollection Layers { get; }
 
-        // The first layer's extent when none is set.
+        // The first layer's extent when none is set, taken once rather than at every ProjToPixel.
         public Envelope Extents
         {
             get
             {
                 if (extents != null || Layers.Count == 0) return extents;
-                return Layers[0] is FeatureSet fs ? fs.Envelope : ((MapRasterLayer)Layers[0]).Raster.Bounds.Envelope;
+                return extents = Layers[0] is FeatureSet fs ? fs.Envelope : ((MapRasterLayer)Layers[0]).Raster.Bounds.Envelope;
             }
             set { extents = value; Invalidate(); }
         }
