@@ -227,7 +227,7 @@ namespace HydrographicFeaturesExtract
 
         public void ReadXYZFile()
         {
-            StreamReader sr = new StreamReader("E:\\North_Slope_AK\\Lidar_ground_AK_State_Plane_Zone4_NAD_83\\5s-7e-26_grd.xyz");
+            using StreamReader sr = new StreamReader("E:\\North_Slope_AK\\Lidar_ground_AK_State_Plane_Zone4_NAD_83\\5s-7e-26_grd.xyz");
             string sInput;
             double X, Y, Z;
             int CompressRate = 100;
@@ -269,10 +269,12 @@ namespace HydrographicFeaturesExtract
         }
         public void LAS2SHP(string FileName)
         {
-           Stream stream = new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.Read);
+           using Stream stream = new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.Read);
            BinaryReader reader = new BinaryReader(stream);
             LasHeader _lasHeader = new LasHeader();
             _lasHeader.Read(reader);
+            // Each conversion fills a set of its own, so no earlier points or columns are written with it.
+            FeatureSet LidarFeatureSet = new FeatureSet();
             // Point records begin at the offset given in the header, so the reader skips past the
             // header and any variable-length records before reading points.
             reader.BaseStream.Seek(_lasHeader.PointDataOffset, SeekOrigin.Begin);
@@ -323,8 +325,7 @@ namespace HydrographicFeaturesExtract
            SaveFileDialog Save = new SaveFileDialog();
             Save.Filter = "SHP|*.shp";
             Save.Title = " Save to a shapefile";
-            // When the save dialog is cancelled, the points stay in LidarFeatureSet but are not
-            // written to disk.
+            // When the save dialog is cancelled, the points are not written to disk.
             if (Save.ShowDialog() != DialogResult.OK) return;
             string _SaveFileName = Save.FileName;
            LidarFeatureSet.SaveAs(_SaveFileName, false);
@@ -332,7 +333,7 @@ namespace HydrographicFeaturesExtract
         
         public void LAS2DEM(string FileName)
         {
-            Stream stream = new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.Read);
+            using Stream stream = new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.Read);
             BinaryReader reader = new BinaryReader(stream);
             LasHeader _lasHeader = new LasHeader();
             _lasHeader.Read(reader);
@@ -368,7 +369,7 @@ namespace HydrographicFeaturesExtract
        
            OpenFileDialog openFile = new OpenFileDialog();
            if (openFile.ShowDialog() != DialogResult.OK) return false;
-           Stream stream = new FileStream(openFile.FileName, FileMode.Open, FileAccess.Read, FileShare.Read);
+           using Stream stream = new FileStream(openFile.FileName, FileMode.Open, FileAccess.Read, FileShare.Read);
            BinaryReader reader = new BinaryReader(stream);
            LasHeader _lasHeader = new LasHeader();
            _lasHeader.Read(reader);  
@@ -377,6 +378,7 @@ namespace HydrographicFeaturesExtract
             // Nodes.
             int NumPoints = (int)_lasHeader.Count;
             Nodes = new Node[NumPoints];   
+            _tree = new KDTree(2);
             //   get  points
             for (int i = 0; i < _lasHeader.Count; i++)
             {
@@ -454,11 +456,6 @@ namespace HydrographicFeaturesExtract
                 }
             }
             CurrentNode.Visited = true;
-            Point CurrentPoint = new Point();
-            CurrentPoint.X = CurrentNode.X;
-            CurrentPoint.Y = CurrentNode.Y;
-            CurrentPoint.Z = CurrentNode.Z;
-            IFeature HigherFeature = HigherNode.AddFeature(CurrentPoint);
         }
     }
 

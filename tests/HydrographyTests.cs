@@ -154,10 +154,12 @@ public class HydrographyTests
     }
 
     [Fact]
-    public void LasToShpSavesEveryPointWithItsAttributes()
+    public void LasToShpSavesEveryPointWithItsAttributesAtEachConversion()
     {
-        string las = WriteLas("shp.las", 3, 34, ThreePoints), shp = Path.GetFullPath("las2shp.shp");
+        string las = WriteLas("shp.las", 3, 34, ThreePoints), first = Path.GetFullPath("first.shp"), shp = Path.GetFullPath("las2shp.shp");
+        File.Delete(first);
         File.Delete(shp);
+        Click("LAS2SHP", las, first);
         Click("LAS2SHP", las, shp);
         var features = Shapefile.ReadAllFeatures(shp);
         Assert.Equal(ThreePoints, features.Select(f => new[] { f.Geometry.Coordinate.X, f.Geometry.Coordinate.Y, f.Geometry.Coordinate.Z }));
