@@ -141,7 +141,7 @@ namespace HydrographicFeaturesExtract
         private void menuItem9_Click(object sender, EventArgs e)
         {
             // Nodes and a new KD tree are filled from the loaded point layer.
-            BuilDKDTree(LidarFeatureSet);
+            BuildKDTree(LidarFeatureSet);
             // The walk starts from Nodes[1] only, so only nodes reachable uphill from that point
             // get a DownNode. This needs at least two loaded points.
             ProcessNode(Nodes[1]);
@@ -401,7 +401,7 @@ namespace HydrographicFeaturesExtract
             }
             return true;
         }
-        private void BuilDKDTree(FeatureSet fs)
+        private void BuildKDTree(FeatureSet fs)
         {
             int NumPoints = fs.Features.Count();
             Nodes = new Node[NumPoints];
