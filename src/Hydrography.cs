@@ -159,9 +159,9 @@ namespace HydrographicFeaturesExtract
                     points[1] = new Point(Nodes[i].DownNode.X, Nodes[i].DownNode.Y, Nodes[i].DownNode.Z);
 
                     LineString ls = new LineString(points);
-                    IFeature LineNodeFeature = LineNode.AddFeature(ls);
+                    LineNode.AddFeature(ls);
                     // A point is added for every node that has a DownNode.
-                    IFeature HigherFeature = HigherNode.AddFeature(CurrentPoint);
+                    HigherNode.AddFeature(CurrentPoint);
                 }
             }
             _mapWin.Map.Layers.Add(HigherNode);
@@ -244,7 +244,7 @@ namespace HydrographicFeaturesExtract
                 CurrentPoint.Z = Z;
                 CompressedPoint.Add(CurrentPoint);
          
-               IFeature feature = LidarFeatureSet.AddFeature(CurrentPoint);
+               LidarFeatureSet.AddFeature(CurrentPoint);
 
                 //ConpressPoint
                 if (CompressedPoint.Count % CompressRate == 0 && CompressedPoint.Count != 0)
@@ -261,7 +261,7 @@ namespace HydrographicFeaturesExtract
                     SumPoint.Y = SumY / CompressedPoint.Count;
                     SumPoint.Z = SumZ / CompressedPoint.Count;
                     
-                    IFeature feature1 = CompressedLidarPoint.AddFeature(SumPoint);
+                    CompressedLidarPoint.AddFeature(SumPoint);
                     CompressedPoint.Clear();
                 }           
             }
@@ -327,8 +327,7 @@ namespace HydrographicFeaturesExtract
             Save.Title = " Save to a shapefile";
             // When the save dialog is cancelled, the points are not written to disk.
             if (Save.ShowDialog() != DialogResult.OK) return;
-            string _SaveFileName = Save.FileName;
-           LidarFeatureSet.SaveAs(_SaveFileName, false);
+           LidarFeatureSet.SaveAs(Save.FileName, false);
         }
         
         public void LAS2DEM(string FileName)
@@ -388,7 +387,7 @@ namespace HydrographicFeaturesExtract
                 _point.X = _lasPoint.X;
                 _point.Y = _lasPoint.Y;
                 _point.Z = _lasPoint.Z;
-                IFeature feature = LidarFeatureSet.AddFeature(_point);
+                LidarFeatureSet.AddFeature(_point);
 
                 Nodes[i] = new Node();
                 Nodes[i].X = _point.X;
@@ -411,7 +410,7 @@ namespace HydrographicFeaturesExtract
                 Nodes[i] = new Node();
                 // ElementAt runs once per coordinate inside the loop; over an enumerable this
                 // rescans from the start each time.
-                Nodes[i].X = fs.Features.ElementAt(i).Coordinates[0].X; ;
+                Nodes[i].X = fs.Features.ElementAt(i).Coordinates[0].X;
                 Nodes[i].Y = fs.Features.ElementAt(i).Coordinates[0].Y;
                 Nodes[i].Z = fs.Features.ElementAt(i).Coordinates[0].Z;
                 double[] NodePosition = new double[] { Nodes[i].X, Nodes[i].Y };
@@ -421,20 +420,15 @@ namespace HydrographicFeaturesExtract
         
         private void ProcessNode(Node CurrentNode)
         {
-            // These arrays are sized from nNodes but are never read here.
-            double[] dist = new double[nNodes - 1];
-            int[] ind = new int[nNodes - 1];
             double SlopCur;
             double[] points = new double[2] { CurrentNode.X, CurrentNode.Y };
             int n = 20;
-            object[] result = new object[n];
             // The query takes the 20 nearest points by X and Y only, and that includes CurrentNode
             // itself. The Z test below skips it because its Z is not greater than itself.
-            result = _tree.Nearest(points, n );
+            object[] result = _tree.Nearest(points, n);
             for (int i = 0; i < n; i++)
             {
-                Node DownNode = new Node();
-                DownNode = (Node)result[i];
+                Node DownNode = (Node)result[i];
                 // Only neighbours higher than the current node are linked, so each link always
                 // points downhill. A neighbour keeps the steeper of its existing drop and the drop
                 // to this node as its DownNode, so each node ends with the steepest lower
