@@ -377,7 +377,6 @@ namespace HydrographicFeaturesExtract
             // Nodes.
             int NumPoints = (int)_lasHeader.Count;
             Nodes = new Node[NumPoints];   
-            _tree = new KDTree(2);
             //   get  points
             for (int i = 0; i < _lasHeader.Count; i++)
             {
